@@ -1,0 +1,48 @@
+using Oblatix.ManicTime.Shared.Logging;
+using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Users;
+using System;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Oblatix.ManicTime.Server;
+
+public class ErrorHelper
+{
+    private readonly ITimelineService _timelineService;
+    private readonly IUserDatabase _userDatabase;
+
+    public ErrorHelper(ITimelineService timelineService, IUserDatabase userDatabase)
+    {
+        _timelineService = timelineService;
+        _userDatabase = userDatabase;
+    }
+
+    public async Task<string> CreateTimelineErrorMessageAsync(Exception ex, string timelineKey, CancellationToken cancellationToken)
+    {
+        var timelineMessage = await CreateTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+        return timelineMessage == null ? $"Error on timeline {timelineKey}. {ex}" : $"Error on timeline {timelineMessage.Item1}, {timelineMessage.Item2}, {timelineMessage.Item3}, {timelineMessage.Item4}. {ex}";
+    }
+
+    private async Task<Tuple<string, string, string, string>?> CreateTimelineAsync(string timelineKey, CancellationToken cancellationToken)
+    {
+        try
+        {
+            var timeline = await _timelineService.GetTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+
+            if (timeline != null)
+            {
+                var user = (await _userDatabase.GetUsersAsync(cancellationToken, timeline.OwnerId).ConfigureAwait(false)).SingleOrDefault();
+
+                return Tuple.Create(timelineKey, user == null ? "" : user.DisplayName, timeline.GetDeviceDisplayName(), timeline.Schema.Type.Name);
+            }
+        }
+        catch (Exception ex)
+        {
+            ApplicationLog.WriteError(ex);
+        }
+
+        return null;
+    }
+}

@@ -1,0 +1,28 @@
+using Oblatix.ManicTime.Server.SharedReports;
+using Oblatix.ManicTime.Shared.UserDataMoving.Target;
+
+namespace Oblatix.ManicTime.Server.UserDataMoving.Target;
+
+public class SharedReportResource
+{
+    public int Id { get; set; }
+    public string Hash { get; set; }
+    public string Name { get; set; }
+    public string[] TagCombinations { get; set; }
+    public int BillableFilterType { get; set; }
+
+    /// <summary>
+    /// sharedReport must not be null, because its members are read directly.
+    /// </summary>
+    public static SharedReportResource Create(SharedReport sharedReport)
+    {
+        return new()
+        {
+            Id = sharedReport.Id,
+            Hash = sharedReport.Hash,
+            Name = sharedReport.Name,
+            TagCombinations = sharedReport.TagCombinations,
+            BillableFilterType = sharedReport.BillableFilterType,
+        };
+    }
+}
