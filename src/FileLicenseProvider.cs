@@ -764,7 +764,7 @@ internal partial class
 	/// <summary>
 	/// The characters that can appear in an encrypted string.
 	/// </summary>
-	const string
+	internal const string
 		KeyAlphabet	=
 			"23456789ABCDEFGHJKLMNPQRSTUVWXYZ";
 

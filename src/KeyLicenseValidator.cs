@@ -16,7 +16,7 @@ internal class KeyLicenseValidator : ClientSettingsProvider
 			settings;
 	}
 
-	public LicenseDetails ValidateLicense(
+	public override LicenseDetails ValidateLicense(
 			string			productName,
 			string			licenseKey)
 	{

@@ -38,7 +38,7 @@ internal class LicenseResolver
 
         // Paid keys need a details lookup; an unknown key yields null, the same result as no
         // license.
-        var licenseDetails = _clientSettingsProvider.GetLicenseKey(storedLicense.Code, storedLicense.Suffix);
+        var licenseDetails = _clientSettingsProvider.ValidateLicense(storedLicense.Code, storedLicense.Suffix);
         if (licenseDetails == null)
         {
             return null;

@@ -19,11 +19,11 @@ internal class LicenseUpdater
     
     public async Task UpdateLicenseAsync(LicenseKey licenseKey, CancellationToken ct = default)
     {
-        // Only code keys are checked before saving; an unresolvable code throws so nothing is
+        // Only paid keys are checked before saving; an unresolvable key throws so nothing is
         // stored.
-        if (licenseKey.Kind == LicenseKeyKind.Code)
+        if (licenseKey.Kind == LicenseKind.Paid)
         {
-            var details = this.clientSettingsProvider.ResolveLicense(licenseKey.Code, licenseKey.Suffix);
+            var details = this.clientSettingsProvider.ValidateLicense(licenseKey.Code, licenseKey.Suffix);
             if (details == null)
             {
                 throw new InvalidOperationException("<unreadable>");

@@ -5,6 +5,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Shared.Profiling;
+using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Users;
@@ -30,7 +31,7 @@ public partial class UserService : IUserService
         }
     }
 
-    private async Task<ServerUser> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
+    public async Task<ServerUser> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
     {
         using var profileScope = Profiler.Task("UserService.UnlockUserAsync", null);
 
@@ -53,6 +54,14 @@ public partial class UserService : IUserService
             return null!;
         }
 
+        // Unlocking an archived user activates them, which the licence's user limit must allow.
+        if (serverUser.State == UserStates.Archived && !await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false))
+        {
+            var message = "Maximum number of users reached.";
+            _logger.LogWarning(message);
+            throw new InvalidOperationException(message);
+        }
+
         string passwordHash = _passwordHasher.HashPassword(manicTimeUser.Password);
         string token = TripleDesCipher.Encrypt(manicTimeUser.Token);
         string cookieSecret = TripleDesCipher.Encrypt(manicTimeUser.CookieSecret);
@@ -70,7 +79,7 @@ public partial class UserService : IUserService
         return CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(storedSecret), Encoding.UTF8.GetBytes(providedSecret));
     }
 
-    private async Task SetMailErrorAsync(int userId, string? mailError, CancellationToken cancellationToken)
+    public async Task SetMailErrorAsync(int userId, string? mailError, CancellationToken cancellationToken)
     {
         using var profileScope = Profiler.Task("UserService.SetMailErrorAsync", null);
 
@@ -94,11 +103,22 @@ public partial class UserService : IUserService
         await _userDatabase.SaveAsync(serverUser, cancellationToken).ConfigureAwait(false);
     }
 
-    private async Task<ServerUser> SetPrimaryTeamAsync(int userId, int? primaryTeamId, CancellationToken cancellationToken)
+    public async Task<ServerUser> SetPrimaryTeamAsync(int userId, int? primaryTeamId, CancellationToken cancellationToken)
     {
         using var profileScope = Profiler.Task("UserService.SetPrimaryTeamAsync", null);
 
-        var serverUser = (await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserId(userId), cancellationToken).ConfigureAwait(false))
+        if (primaryTeamId.HasValue)
+        {
+            var team = await _teamDatabase.GetAsync((TeamId)primaryTeamId.Value, cancellationToken);
+            // A missing team and a team where the user is not an administrator are rejected alike; a
+            // null team id clears the primary team with no check.
+            if (team == null || !team.Administrators.Contains(userId))
+            {
+                throw new UiRequestHandlerException("Primary team can only be set to a team where the user is an administrator");
+            }
+        }
+
+        var serverUser = (await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserIds(userId), cancellationToken).ConfigureAwait(false))
             .SingleOrDefault();
 
         if (serverUser is null)

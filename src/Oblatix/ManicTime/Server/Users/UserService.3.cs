@@ -82,7 +82,7 @@ public partial class UserService : IUserService
             throw new UserNotFoundException();
         }
 
-        user = user.Update(userKey: email, user.Name, email);
+        user = user.Update(email, user.DisplayName, userKey: email);
 
         if (user.Password != null)
         {

@@ -1,14 +1,5 @@
-using Oblatix.ManicTime.OpenSearch;
-using Oblatix.ManicTime.Server.Events;
-using Oblatix.ManicTime.Server.Helpers;
-using Oblatix.ManicTime.Server.Services;
-using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.Active;
-using Oblatix.ManicTime.Shared.Activities;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Events;
-using Oblatix.ManicTime.Shared.Groups;
 using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Multitenancy;
 using Oblatix.ManicTime.Shared.Profiling;
@@ -73,7 +64,7 @@ public partial class UserService : IUserService
                                               .ConfigureAwait(false);
         // Timelines are deleted one at a time. If one deletion fails, the timelines already
         // deleted stay deleted.
-        foreach (var timeline in timelines.Where(t => t.OwnerID == userId))
+        foreach (var timeline in timelines.Where(t => t.OwnerId == userId))
             await _timelineService.DeleteTimelineAsync(timeline.TimelineKey, "DeleteUser", cancellationToken: cancellationToken)
                                   .ConfigureAwait(false);
     }

@@ -1,20 +1,5 @@
-using Oblatix.ManicTime.DefaultLabels;
-using Oblatix.ManicTime.Server.CaseStatuses;
-using Oblatix.ManicTime.Server.Data;
-using Oblatix.ManicTime.Server.Data.Sql;
-using Oblatix.ManicTime.Server.ExcludedApplications;
-using Oblatix.ManicTime.Server.Extensions.Groups;
-using Oblatix.ManicTime.Server.Groups;
-using Oblatix.ManicTime.Shared.AppSettings.Global;
-using Oblatix.ManicTime.Shared.Groups;
-using Oblatix.ManicTime.Shared.Groups.Rules;
-using Oblatix.ManicTime.Shared.Options;
 using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Shared.Tags;
-using Oblatix.ManicTime.Shared.Timeboard;
 using Oblatix.ManicTime.Shared.Users;
-using Mjml.Net;
-using MimeKit;
 
 namespace Oblatix.ManicTime.Server.Users;
 
@@ -33,7 +18,7 @@ public partial class UserService : IUserService
     public async Task<Dictionary<int, IReadOnlySet<ServerUserOperation>>> GetUsersOperationsAsync(int currentUserId, IEnumerable<ServerUser> users, CancellationToken cancellationToken)
     {
         var usersOperationBuilder = new UsersAllowedOperationsBuilder([ new UserAllowedOperationsBuilder(_globalAppSettings.GetSnapshot().AuthenticationType(), currentUserId, await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false)) ]);
-        return users.ToDictionary(a => a.UserId, a => usersOperationBuilder.Build(a));
+        return users.ToDictionary(a => a.UserId, a => usersOperationBuilder.GetAllowedOperations(a));
     }
 
     /// <summary>
@@ -69,7 +54,7 @@ public partial class UserService : IUserService
                 if (licensedUser && autoUserCreation)
                 {
                     var result = await CreateUserAsync(userSource, cancellationToken).ConfigureAwait(false);
-                    return new(result.Id, true, result is { InitialUpdate: true, Details.Email.Length: > 0 });
+                    return new(result.UserId, true, result is { InitialUpdate: true, Details.Email.Length: > 0 });
                 }
 
                 throw new InvalidOperationException($"Unable to create user. LicenseSatisfied: {licensedUser} / AutoUserCreation: {autoUserCreation}");

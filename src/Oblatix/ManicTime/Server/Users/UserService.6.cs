@@ -43,7 +43,7 @@ namespace Oblatix.ManicTime.Server.Users
 
             if (user.Username != (userSource.Username ?? ""))
             {
-                user = await _userDatabase.SaveAsync(user.Update(userSource.Username ?? "", user.Name, user.UserKey), cancellationToken).ConfigureAwait(false);
+                user = await _userDatabase.SaveAsync(user.Update(userSource.Username ?? "", user.DisplayName, user.UserKey), cancellationToken).ConfigureAwait(false);
             }
 
             return new GetOrCreateUserResult(user, true);
@@ -84,7 +84,7 @@ namespace Oblatix.ManicTime.Server.Users
 
         private async Task<bool> IsUserCountBelowLicenseLimitAsync(CancellationToken cancellationToken = default)
         {
-            var license = _licenseReader.ReadLicense();
+            var license = _licenseReader.GetLicense();
             var users = await _userDatabase.GetAsync(UserDatabaseQuery.All with { IncludeArchived = false }, cancellationToken).ConfigureAwait(false);
             var result = users.Length < (license?.Settings.NumberOfUsers ?? 1);
             return result;

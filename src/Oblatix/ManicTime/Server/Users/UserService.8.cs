@@ -21,9 +21,9 @@ namespace Oblatix.ManicTime.Server.Users
         /// Deletes everything tied to the user, then the user record last, so that no remaining
         /// data points at a missing account. If a step fails, the steps before it stay done.
         /// </summary>
-        public async Task RemoveAllUserReferences(ServerUser user, CancellationToken cancellationToken)
+        public async Task RemoveAllUserReferencesAsync(ServerUser user, CancellationToken cancellationToken)
         {
-            using var f = Profiler.Task($"UserService.{nameof(RemoveAllUserReferences)}");
+            using var f = Profiler.Task($"UserService.{nameof(RemoveAllUserReferencesAsync)}");
 
             var userContext = new UserContext(user, AuthorizationToken.NotSet, SettingsScopesFactory.Create(user.UserId));
             // The steps inside this scope run under the removed user's context. Team membership
@@ -71,7 +71,7 @@ namespace Oblatix.ManicTime.Server.Users
 
             {
                 // remove settings
-                await DeleteCustomWorkTimeSettingsAsync(user.UserId, cancellationToken).ConfigureAwait(false);
+                await DeleteCustomWorkTimeAsync(user.UserId, cancellationToken).ConfigureAwait(false);
                 await _screenshotsDiagnosticsService.DeleteScreenshotsForUserAsync(user.UserId.ToString(), cancellationToken).ConfigureAwait(false);
                 var settingsScopes = new[]
                 {

@@ -1,17 +1,10 @@
 using System.Security.Cryptography;
 using System.Text;
-using Oblatix.ManicTime.Server.Authentication.ForwardProxyManaged;
 using Oblatix.ManicTime.Server.Authentication.ManicTime;
-using Oblatix.ManicTime.Server.Caching;
-using Oblatix.ManicTime.Server.Config;
-using Oblatix.ManicTime.Server.Mailing;
-using Oblatix.ManicTime.Server.WebServer;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Exceptions;
 using Oblatix.ManicTime.Shared.Http;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Shared.Server;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Users
@@ -37,7 +30,7 @@ namespace Oblatix.ManicTime.Server.Users
                     : null;
 
                 var activeUser = windowsUser != null
-                    ? (groups.SingleOrDefault(u => u.UserKey.Equals(windowsUser.Sid, StringComparison.OrdinalIgnoreCase)) ?? groups[0])
+                    ? (groups.SingleOrDefault(u => u.UserKey.Equals(windowsUser.UserKey, StringComparison.OrdinalIgnoreCase)) ?? groups[0])
                     : groups[0];
 
                 var i = 0;

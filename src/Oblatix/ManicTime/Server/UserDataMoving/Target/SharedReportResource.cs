@@ -1,5 +1,4 @@
 using Oblatix.ManicTime.Server.SharedReports;
-using Oblatix.ManicTime.Shared.UserDataMoving.Target;
 
 namespace Oblatix.ManicTime.Server.UserDataMoving.Target;
 

@@ -1,0 +1,5 @@
+internal enum LicensePlan
+{
+    Free,
+    Fixed,
+}

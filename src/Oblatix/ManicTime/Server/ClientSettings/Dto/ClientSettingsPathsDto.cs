@@ -1,0 +1,6 @@
+namespace Oblatix.ManicTime.Server.ClientSettings.Dto;
+
+public class ClientSettingsPathsDto
+{
+    public string? DataDir { get; set; }
+}

@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Server.LeaveOfAbsence;
+
+public record Leave(int Id, int UserId);

@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Server.Notifications;
+
+public record Notification(int Id, int UserId);

@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Server.Security;
+
+public enum Operation
+{
+    CreateSetup,
+    ViewUsers,
+}

@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Shared.AppSettings;
+
+public record CustomWorkTime(int[] ApplicableUserIds);

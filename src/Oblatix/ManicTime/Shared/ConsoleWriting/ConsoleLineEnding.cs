@@ -1,0 +1,8 @@
+namespace Oblatix.ManicTime.Shared.ConsoleWriting
+{
+    public enum ConsoleLineEnding
+    {
+        Final,
+        Continue,
+    }
+}

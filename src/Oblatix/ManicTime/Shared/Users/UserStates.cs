@@ -1,0 +1,8 @@
+namespace Oblatix.ManicTime.Shared.Users;
+
+public enum UserStates
+{
+    New,
+    Active,
+    Archived,
+}
