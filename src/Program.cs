@@ -46,7 +46,7 @@ public class Program
         builder.Services.AddAuthentication(TokenAuthenticationHandler.SchemeName)
             .AddScheme<AuthenticationSchemeOptions, TokenAuthenticationHandler>(TokenAuthenticationHandler.SchemeName, null);
         builder.Services.AddAuthorization();
-        builder.Services.AddControllers(a => a.OutputFormatters.Insert(0, UiRequestJsonOutputFormatter.Default)).AddNewtonsoftJson();
+        builder.Services.AddControllers().AddNewtonsoftJson().AddMvcOptions(a => a.OutputFormatters.Insert(0, UiRequestJsonOutputFormatter.Default));
         builder.Services.AddHostedService<StartupServicesHostedService>();
 
         var app = builder.Build();

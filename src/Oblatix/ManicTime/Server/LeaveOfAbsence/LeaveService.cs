@@ -16,12 +16,6 @@ public class LeaveService
         _database = database;
     }
 
-    public async Task DeleteAllForUserAsync(int userId, CancellationToken cancellationToken)
-    {
-        var leaves = await _database.GetAllAsync<Leave>(CollectionName).ConfigureAwait(false);
-        foreach (var leave in leaves.Where(a => a.UserId == userId))
-        {
-            await _database.DeleteAsync(CollectionName, leave.Id.ToString()).ConfigureAwait(false);
-        }
-    }
+    public Task DeleteAllForUserAsync(int userId, CancellationToken cancellationToken) =>
+        _database.DeleteAllAsync<Leave>(CollectionName, a => a.UserId == userId);
 }

@@ -16,12 +16,6 @@ public class NotificationService
         _database = database;
     }
 
-    public async Task DeleteAllForUser(int userId, CancellationToken cancellationToken)
-    {
-        var notifications = await _database.GetAllAsync<Notification>(CollectionName).ConfigureAwait(false);
-        foreach (var notification in notifications.Where(a => a.UserId == userId))
-        {
-            await _database.DeleteAsync(CollectionName, notification.Id.ToString()).ConfigureAwait(false);
-        }
-    }
+    public Task DeleteAllForUser(int userId, CancellationToken cancellationToken) =>
+        _database.DeleteAllAsync<Notification>(CollectionName, a => a.UserId == userId);
 }
