@@ -2,7 +2,6 @@ using Oblatix.ManicTime.Server.ProductivityAndCategories.AutomaticCategoryAssign
 using Microsoft.Extensions.DependencyInjection;
 
 using static System.Security.Cryptography.MD5;
-using HashAlgorithm = System.Security.Cryptography.HashAlgorithm;
 
 /// <summary>
 /// Derives the key from the stored licence instead of from settings. It returns null when no
@@ -12,7 +11,6 @@ class DocumentDbWebCatApiKeyProvider : IWebCatApiKeyProvider
 {
     private readonly LicenseResolver _licenseResolver;
     private readonly DocumentVersionTokenProvider _versionTokenProvider;
-    private readonly HashAlgorithm _md5 = Create();
 
     public DocumentDbWebCatApiKeyProvider(IServiceProvider serviceProvider)
     {
@@ -32,8 +30,7 @@ class DocumentDbWebCatApiKeyProvider : IWebCatApiKeyProvider
         // version token instead.
         if (license.Settings.Plan != LicensePlan.Fixed)
         {
-            // The MD5 instance is shared per provider and is not locked here.
-            return Convert.ToBase64String(_md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes((license.Settings.LicenseKey))));
+            return Convert.ToBase64String(HashData(System.Text.Encoding.UTF8.GetBytes((license.Settings.LicenseKey))));
         }
 
         var token = await _versionTokenProvider.GetVersionTokenAsync();

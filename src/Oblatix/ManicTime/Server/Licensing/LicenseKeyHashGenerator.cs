@@ -9,12 +9,6 @@ namespace Oblatix.ManicTime.Server.Licensing
     public static class LicenseKeyHashGenerator
     {
         /// <summary>
-        /// One shared MD5 instance serves every call; ComputeHash keeps internal state, so
-        /// concurrent callers share it.
-        /// </summary>
-        private static readonly HashAlgorithm HashAlgorithm = MD5.Create();
-
-        /// <summary>
         ///     Generates the hash of a given license key.
         /// </summary>
         /// <param name="licenseKey">The license key.</param>
@@ -24,7 +18,7 @@ namespace Oblatix.ManicTime.Server.Licensing
             // The key is hashed as UTF-8 bytes and returned as Base64, so equal keys always yield
             // equal strings.
             return Convert.ToBase64String(
-                HashAlgorithm.ComputeHash(System.Text.Encoding.UTF8.GetBytes(licenseKey)));
+                MD5.HashData(System.Text.Encoding.UTF8.GetBytes(licenseKey)));
         }
     }
 }
