@@ -1,6 +1,7 @@
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Authorization;
 using Oblatix.ManicTime.Server.AppInsights;
 using Oblatix.ManicTime.Server.Authentication.ManicTime;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
@@ -45,7 +46,8 @@ public class Program
         builder.Services.AddDataProtection();
         builder.Services.AddAuthentication(TokenAuthenticationHandler.SchemeName)
             .AddScheme<AuthenticationSchemeOptions, TokenAuthenticationHandler>(TokenAuthenticationHandler.SchemeName, null);
-        builder.Services.AddAuthorization();
+        builder.Services.AddAuthorization(a =>
+            a.DefaultPolicy = new AuthorizationPolicyBuilder(TokenAuthenticationHandler.SchemeName).RequireAuthenticatedUser().Build());
         builder.Services.AddControllers().AddNewtonsoftJson().AddMvcOptions(a => a.OutputFormatters.Insert(0, UiRequestJsonOutputFormatter.Default));
         builder.Services.AddHostedService<StartupServicesHostedService>();
 

@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 using Oblatix.ManicTime.Server;
 
 namespace Oblatix.Server.Tests;
@@ -37,7 +38,7 @@ public class ServerFactory : WebApplicationFactory<Program>, ILoggerProvider, IL
 
     ILogger ILoggerProvider.CreateLogger(string categoryName) => this;
 
-    IDisposable ILogger.BeginScope<TState>(TState state) => this;
+    IDisposable ILogger.BeginScope<TState>(TState state) => NullLogger.Instance.BeginScope(state)!;
 
     bool ILogger.IsEnabled(LogLevel logLevel) => true;
 
