@@ -82,7 +82,7 @@ public partial class UserService : IUserService
             throw new UserNotFoundException();
         }
 
-        user = user.Update(email, user.DisplayName, userKey: email);
+        user = user.Update(email, user.DisplayName, userKey: email.ToLower());
 
         if (user.Password != null)
         {
