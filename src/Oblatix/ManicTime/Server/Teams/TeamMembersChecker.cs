@@ -31,6 +31,6 @@ public class TeamMembersChecker
             .Where(a => a != currentUserId)
             .Distinct()
             .ToArray();
-        return memberIds.Length == 0 ? [] : await _userDatabase.GetUsersAsync(cancellationToken, memberIds).ConfigureAwait(false);
+        return await _userDatabase.GetUsersAsync(cancellationToken, memberIds).ConfigureAwait(false);
     }
 }
