@@ -1,6 +1,7 @@
 using System.Dynamic;
 using System.Net;
 using System.Xml.Linq;
+using Microsoft.ApplicationInsights.Channel;
 using Microsoft.ApplicationInsights.DataContracts;
 using Microsoft.ApplicationInsights.Extensibility;
 using Microsoft.ApplicationInsights.WindowsServer.TelemetryChannel;
@@ -79,26 +80,42 @@ public class FoundationTests
     [Fact]
     public void SamplingChainKeepsSevereTracesAndExcludedCategories()
     {
-        using var factory = new ServerFactory(("AppInsightsSampling:Percentage", "50"),
+        using var factory = new ServerFactory(("AppInsightsSampling:Percentage", "0"),
             ("AppInsightsSampling:ExcludedMinSeverityLevel", "Warning"), ("AppInsightsSampling:ExcludedCategories:0", "Microsoft.AspNetCore"));
-        var processors = factory.Get<TelemetryConfiguration>().DefaultTelemetrySink.TelemetryProcessors;
-        var processor = processors.OfType<ExtendedSamplingTelemetryProcessor>().Single();
-        Assert.True(processors.IndexOf(processor) < processors.IndexOf(processors.OfType<SamplingTelemetryProcessor>().Single()));
-
-        double? Process(SeverityLevel level, string category)
+        var sink = factory.Get<TelemetryConfiguration>().DefaultTelemetrySink;
+        var channel = new CapturingChannel();
+        sink.TelemetryChannel = channel;
+        foreach (var (level, category) in new[] { (SeverityLevel.Error, "Other"), (SeverityLevel.Verbose, "microsoft.aspnetcore.Hosting"),
+                     (SeverityLevel.Information, "Other") })
         {
-            var trace = new TraceTelemetry("message", level) { Properties = { ["CategoryName"] = category } };
-            processor.Process(trace);
-            return ((ISupportSampling)trace).SamplingPercentage;
+            sink.TelemetryProcessors[0].Process(
+                new TraceTelemetry(level + " " + category, level) { Properties = { ["CategoryName"] = category } });
         }
 
-        Assert.Equal(100, Process(SeverityLevel.Error, "Other"));
-        Assert.Equal(100, Process(SeverityLevel.Verbose, "microsoft.aspnetcore.Hosting"));
-        Assert.Equal(50, Process(SeverityLevel.Information, "Other"));
+        Assert.Equal(["Error Other", "Verbose microsoft.aspnetcore.Hosting"], channel.Sent.Select(a => ((TraceTelemetry)a).Message));
 
         using var unsampled = new ServerFactory();
         Assert.DoesNotContain(unsampled.Get<TelemetryConfiguration>().DefaultTelemetrySink.TelemetryProcessors,
             a => a is ExtendedSamplingTelemetryProcessor or SamplingTelemetryProcessor);
+    }
+
+    private class CapturingChannel : ITelemetryChannel
+    {
+        public List<ITelemetry> Sent { get; } = [];
+
+        public bool? DeveloperMode { get; set; }
+
+        public string EndpointAddress { get; set; } = "";
+
+        public void Send(ITelemetry item) => Sent.Add(item);
+
+        public void Flush()
+        {
+        }
+
+        public void Dispose()
+        {
+        }
     }
 
     [Fact]
