@@ -7,7 +7,7 @@ namespace Oblatix.Server.Tests;
 
 public class PrimaryTeamsTests
 {
-    private static ServerUser User(int? teamId) => ServerUser.CreateNew("ManicTime", "u", "u", "U") with { PrimaryTeamId = teamId };
+    private static ServerUser User(int? teamId) => ServerUser.CreateNew("ManicTime", Guid.NewGuid().ToString(), "u", "U") with { PrimaryTeamId = teamId };
 
     private static async Task<int?[]> TeamsAsync(IUserDatabase users) => (await users.GetAllUsersAsync(default)).Select(a => a.PrimaryTeamId).ToArray();
 

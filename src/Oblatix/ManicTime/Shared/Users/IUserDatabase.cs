@@ -9,7 +9,7 @@ public interface IUserDatabase
     Task<ServerUser[]> GetUsersAsync(CancellationToken cancellationToken, params int[] userIds);
 
     /// <summary>
-    /// A user with no id yet gets the next free one.
+    /// A user with no id yet gets the next free one, unless a user of its type and key is already stored.
     /// </summary>
     Task<ServerUser> SaveAsync(ServerUser user, CancellationToken cancellationToken);
 

@@ -36,6 +36,11 @@ public class UserDatabase : IUserDatabase
             if (user.UserId == 0)
             {
                 var users = await _database.GetAllAsync<ServerUser>(CollectionName).ConfigureAwait(false);
+                if (users.Any(UserDatabaseQuery.All.WithUserTypeAndKey(user.UserType, user.UserKey).Matches))
+                {
+                    throw new InvalidOperationException($"A {user.UserType} user with key {user.UserKey} already exists.");
+                }
+
                 user = user with { UserId = users.Select(a => a.UserId).DefaultIfEmpty().Max() + 1 };
             }
 
