@@ -57,6 +57,7 @@ public class UserServiceTests
             await Assert.ThrowsAsync<ArgumentException>(() => us.CreateUserAsync(bad));
         var b = await us.CreateUserAsync(Own("b@x.com"));
         Assert.Equal(UserStates.Archived, b.State);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => us.CreateUserAsync(Own("B@X.com")));
         Assert.Equal(b, await f.Get<IUserService>().FirstOrDefaultByIdentityAsync(Own("B@x.com"), default));
         await Assert.ThrowsAsync<InvalidOperationException>(() => us.GetOrCreateAsync(Own("c@x.com"), default));
     }
@@ -203,6 +204,7 @@ public class UserServiceTests
         Assert.True(await Referenced(marked.UserId));
         await us.Delete(u.UserId);
         Assert.Equal((false, null, true), (await Referenced(u.UserId), await Load(f, u.UserId), await Referenced(other.UserId)));
+        Assert.True(await Any<Assignment>("assignments", a => a.Actor.UserId == other.UserId));
 
         await us.RemoveAllDeletedUserReferences();
         Assert.Equal((false, null, true), (await Referenced(marked.UserId), await Load(f, marked.UserId), await Referenced(other.UserId)));
@@ -213,19 +215,19 @@ public class UserServiceTests
     {
         using var f = new ServerFactory(("AuthenticationType", "Windows"));
         File.WriteAllText(Path.Combine(f.DataDir, "WindowsAccounts.json"),
-            """[{"securityId": "S-1", "accountName": "D\\one", "displayName": "One"}, {"securityId": "S-2", "accountName": "D\\two"}]""");
+            """[{"securityId": "S-1", "accountName": "D\\one", "displayName": "One"}, {"securityId": "S-2", "accountName": "D\\two", "displayName": " "}]""");
         var db = f.Get<IUserDatabase>();
-        var one = await Seed(f, "S-1", "Windows");
+        await Seed(f, "S-1", "Windows");
         await db.SaveAsync(ServerUser.CreateNew("Windows", "S-2", @"D\two", "x"), default);
-        var newer = await db.SaveAsync(ServerUser.CreateNew("Windows", "S-3", @"D\two", "y") with { LastSeen = DateTime.Now }, default);
+        await db.SaveAsync(ServerUser.CreateNew("Windows", "S-3", @"D\two", "y") with { LastSeen = DateTime.Now }, default);
         foreach (var (name, day) in new[] { ("dup", 2), ("Dup", 1), ("dup", 3) })
             await db.SaveAsync(ServerUser.CreateNew("Windows", name + day, name, name) with { LastSeen = new DateTime(2024, 1, day) }, default);
         var us = f.Get<UserService>();
-        await us.UpdateNamesFromActiveDirectoryAsync([one, newer]);
+        await us.UpdateNamesFromActiveDirectoryAsync([]);
         await us.RenameDuplicateUsernames(default);
         var users = await db.GetAllUsersAsync(default);
         Assert.Equal([@"D\one", @"D\two", @"D\two_old", "dup_old", "Dup_old1", "dup"], users.Select(a => a.Username));
-        Assert.Equal("One", users[0].DisplayName);
+        Assert.Equal(("One", "x"), (users[0].DisplayName, users[1].DisplayName));
     }
 
     [Fact]

@@ -24,6 +24,12 @@ public partial class UserService : IUserService
         if (windowsUser is not null)
         {
             string? name = (await windowsUser.GetUserDetailsAsync(TimeSpan.FromSeconds(30), cancellationToken))?.Name;
+            if (string.IsNullOrWhiteSpace(name))
+            {
+                // A blank name from the directory keeps the stored one.
+                name = null;
+            }
+
             if (name is not null && user.DisplayName != name || user.Username != windowsUser.Username)
             {
                 await _userDatabase.SaveAsync(user.Update(windowsUser.Username, name ?? user.DisplayName, user.UserKey), cancellationToken).ConfigureAwait(false);

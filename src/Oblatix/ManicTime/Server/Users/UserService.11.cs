@@ -14,7 +14,14 @@ public partial class UserService : IUserService
         // The profiling scope lasts until the method returns, so it times the whole loop.
         using var task = Profiler.Task("UserService.UpdateNamesFromActiveDirectory");
 
-        foreach (var user in users)
+        var list = users.ToArray();
+        if (list.Length == 0)
+        {
+            // An empty list means every Windows user.
+            list = await _userDatabase.GetAsync(UserDatabaseQuery.All with { UserType = "Windows" }, cancellationToken).ConfigureAwait(false);
+        }
+
+        foreach (var user in list)
         {
             // Users are updated one at a time. Each lookup finishes before the next starts, so one
             // slow lookup delays all the rest.
