@@ -8,6 +8,7 @@ using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Helpers;
 using Microsoft.AspNetCore.DataProtection.Repositories;
 using Microsoft.Extensions.Logging;
+using System.Xml;
 using System.Xml.Linq;
 
 /// <summary>
@@ -74,8 +75,8 @@ internal class ManicTimeXmlKeyRepository : IXmlRepository
     }
 
     /// <summary>
-    /// A file that fails to read or parse is deleted, so it is also skipped on later reads. The
-    /// null result is filtered out by GetAllElements.
+    /// A file that fails to parse is deleted, so it is also skipped on later reads; one that fails
+    /// to read is only skipped this time. The null result is filtered out by GetAllElements.
     /// </summary>
     private XElement? TryReadXElement(string fileName)
     {
@@ -87,7 +88,11 @@ internal class ManicTimeXmlKeyRepository : IXmlRepository
         catch (Exception ex)
         {
             _logger.LogError(ex, "Unable to load DataProtection XElement from {Path}", fileName);
-            File.Delete(fileName);
+            if (ex is XmlException)
+            {
+                File.Delete(fileName);
+            }
+
             result = null;          
         }
 

@@ -71,6 +71,10 @@ public class FoundationTests
         var keysDir = Path.Combine(dataDir, "DataProtectionKeys");
         File.WriteAllText(Path.Combine(keysDir, "broken.xml"), "<key");
         using var restarted = new ServerFactory { DataDir = dataDir };
+        using (File.Open(Path.Combine(keysDir, "key-1.xml"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+        {
+            Assert.DoesNotContain(restarted.Get<IXmlRepository>().GetAllElements(), a => a.Value == "one");
+        }
 
         Assert.Contains(restarted.Get<IXmlRepository>().GetAllElements(), a => a.Value == "one");
         Assert.True(File.Exists(Path.Combine(keysDir, "key-1.xml")));

@@ -75,6 +75,8 @@ public class SetupTests
         var statuses = await Task.WhenAll(names.Select(a => client.GetStringAsync("ui-api/setup/checkUser?clientUsername=" + a)));
         // The output formatter writes a ClientValidStatus as its number: Invalid 0, Valid 1, Locked 2.
         Assert.Equal(["1", "2", "0", "0"], statuses);
+        client.DefaultRequestHeaders.Authorization = new("Bearer", "t2");
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("ui-api/setup/checkUser?clientUsername=Ann")).StatusCode);
 
         using var windows = new ServerFactory(("AuthenticationType", "Windows"));
         Assert.Equal("0", await (await StartAsync(windows)).GetStringAsync("ui-api/setup/checkUser?clientUsername=ann"));

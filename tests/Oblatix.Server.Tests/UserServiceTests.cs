@@ -1,6 +1,7 @@
 // WindowsUser is marked Windows-only; elsewhere the program runs it through its stand-in.
 #pragma warning disable CA1416
 
+using System.Text.Json;
 using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.AppSettings;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
@@ -49,7 +50,8 @@ public class UserServiceTests
 
         var created = await us.GetOrCreateAsync(ann, default);
         var a = await us.GetAsync(Own("a@X.com"), default);
-        Assert.Equal((true, created.UserId, "A@x.com", "Ann", UserStates.New), (created.WasCreated, a!.UserId, a.Username, a.DisplayName, a.State));
+        Assert.Equal((true, true, created.UserId, "A@x.com", "A@x.com", "Ann", UserStates.New),
+            (created.WasCreated, created.WasUpdated, a!.UserId, a.Username, a.Email, a.DisplayName, a.State));
         Assert.Equal("secret", TripleDesCipher.Decrypt(a.LockSecret!));
         Assert.False((await us.GetOrCreateAsync(Own("a@x.com"), default)).WasCreated);
 
@@ -175,6 +177,8 @@ public class UserServiceTests
             await db.SaveAsync("annualLeaves", key, new AnnualLeave(id, id));
             await db.SaveAsync("teams", key, new Team(id, key, [new(id, null)], [id]));
             await db.SaveAsync("assignments", key, new Assignment(id, new ServerUser { UserId = id }));
+            await db.SaveAsync("leaveTypes", key, new { userId = id });
+            await db.SaveAsync("tagCombinationLists", key, new { userId = id });
             Directory.CreateDirectory(Path.Combine(f.DataDir, "Screenshots", key));
             using var personal = await settings.GetUpdaterAsync(SettingsScopesFactory.Create(id));
             personal.Set("theme.color", "red");
@@ -189,6 +193,7 @@ public class UserServiceTests
         }
 
         async Task<bool> Any<T>(string collection, Func<T, bool> match) => (await db.GetAllAsync<T>(collection)).Any(match);
+        Task<bool> OfUser(string collection, int id) => Any<JsonElement>(collection, a => a.GetProperty("userId").GetInt32() == id);
         async Task<bool> Referenced(int id)
         {
             using var personal = await settings.GetUpdaterAsync(SettingsScopesFactory.Create(id));
@@ -196,6 +201,7 @@ public class UserServiceTests
                 || await Any<Notification>("notifications", a => a.UserId == id) || await Any<AnnualLeave>("annualLeaves", a => a.UserId == id)
                 || await Any<Team>("teams", a => a.Members.Any(m => m.UserId == id) || a.Administrators.Contains(id))
                 || await Any<Assignment>("assignments", a => a.Actor.UserId == id) || await Any<ServerRole>("serverRoles", a => a.UserIds.Contains(id))
+                || await OfUser("leaveTypes", id) || await OfUser("tagCombinationLists", id)
                 || settings.GetSnapshot().GetWorkTimeCustomWorkTime().Any(a => a.ApplicableUserIds.Contains(id))
                 || Directory.Exists(Path.Combine(f.DataDir, "Screenshots", id.ToString())) || personal.GetAllRootKeys().Any();
         }
@@ -204,7 +210,8 @@ public class UserServiceTests
         Assert.True(await Referenced(marked.UserId));
         await us.Delete(u.UserId);
         Assert.Equal((false, null, true), (await Referenced(u.UserId), await Load(f, u.UserId), await Referenced(other.UserId)));
-        Assert.True(await Any<Assignment>("assignments", a => a.Actor.UserId == other.UserId));
+        Assert.True(await Any<Assignment>("assignments", a => a.Actor.UserId == other.UserId) && await OfUser("leaveTypes", other.UserId)
+            && await OfUser("tagCombinationLists", other.UserId));
 
         await us.RemoveAllDeletedUserReferences();
         Assert.Equal((false, null, true), (await Referenced(marked.UserId), await Load(f, marked.UserId), await Referenced(other.UserId)));

@@ -30,7 +30,7 @@ public partial class UserService : IUserService
             user.UserKey,
             user.Username,
             user.DisplayName,
-            email: null,
+            email: user.Username,
             password: null,
             passwordResetSecret: null,
             encryptedLockSecret,

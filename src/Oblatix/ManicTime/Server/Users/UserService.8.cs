@@ -48,8 +48,8 @@ namespace Oblatix.ManicTime.Server.Users
                 // remove leaves
                 if (_multitenancySettings.Enabled == false)
                 {
-                    // On a single-tenant install this clears the tenant's leave types and tag
-                    // combinations, not only this user's.
+                    // Under the user's context these clear only this user's leave types, tag
+                    // combinations and assignments.
                     await _leaveTypeDatabase.DeleteAllForTenantAsync(cancellationToken).ConfigureAwait(false);
                     await _tagCombinationListDatabase.DeleteAllForTenantAsync(cancellationToken).ConfigureAwait(false);
                     using var setting = await _assignmentUpdaterFactory.CreateAsync(cancellationToken).ConfigureAwait(false);

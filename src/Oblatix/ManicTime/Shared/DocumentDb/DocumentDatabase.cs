@@ -67,6 +67,12 @@ public class DocumentDatabase
         return Task.CompletedTask;
     }
 
+    /// <summary>
+    /// Deletes the documents whose "userId" is the given one, or all of them when none is given.
+    /// </summary>
+    public Task DeleteAllOfUserAsync(string collectionName, int? userId) => DeleteAllAsync<JsonElement>(collectionName,
+        a => userId == null || (a.TryGetProperty("userId", out var id) && id.GetInt32() == userId));
+
     private IEnumerable<string> GetFiles(string collectionName)
     {
         var directory = Path.Combine(_directory, collectionName);

@@ -44,7 +44,7 @@ public class CloudWebCatApiKeyProvider : IWebCatApiKeyProvider, IDisposable
                 // stay quiet.
                 if (_apiKey != previousKey)
                 {
-                    _logger.LogInformation(_apiKey is not "" ? "WebCat API key has been set" : "WebCat API key is not set");
+                    _logger.LogInformation(!string.IsNullOrEmpty(_apiKey) ? "WebCat API key has been set" : "WebCat API key is not set");
                 }
 
                 _refreshApiKey = false;

@@ -51,6 +51,8 @@ public class SetupController : Controller
     [HttpGet("checkUser")]
     public async Task<object> CheckUser(string clientUsername, string? clientPassword, bool updateClientPassword, CancellationToken cancellationToken)
     {
+        _authorizationTokenAccessor.Token!.AssertAuthorized(Operation.CreateSetup);
+
         try
         {
             if (string.IsNullOrEmpty(clientUsername))
