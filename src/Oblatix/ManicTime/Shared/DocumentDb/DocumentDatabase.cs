@@ -55,8 +55,6 @@ public class DocumentDatabase
         return Task.CompletedTask;
     }
 
-    public Task DeleteAllAsync(string collectionName) => DeleteAllAsync<object>(collectionName, _ => true);
-
     public Task DeleteAllAsync<T>(string collectionName, Func<T, bool> predicate)
     {
         foreach (var file in GetFiles(collectionName).Where(a => predicate(Read<T>(a))))
