@@ -83,7 +83,7 @@ namespace Oblatix.ManicTime.Server.Users
                                                  .ConfigureAwait(false))
                                                  .SingleOrDefault();
 
-            if (serverUser == default)
+            if (serverUser == null)
             {
                 return null;
             }

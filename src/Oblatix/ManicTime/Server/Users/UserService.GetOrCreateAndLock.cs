@@ -25,7 +25,7 @@ namespace Oblatix.ManicTime.Server.Users
                     throw new UserNotFoundException();
                 }
 
-                using (var p2 = Profiler.Task("CreateUser"))
+                using (Profiler.Task("CreateUser"))
                 {
                     var details = await userSource.GetUserDetailsAsync(TimeSpan.FromSeconds(10), cancellationToken);
                     user = ServerUser.CreateNew(userSource.UserType, userSource.UserKey, userSource.Username ?? "", details.Name ?? "");
@@ -78,8 +78,7 @@ namespace Oblatix.ManicTime.Server.Users
             }
 
             var lockedUser = serverUser.Lock(TripleDesCipher.Encrypt(manicTimeUser.LockSecret));
-            var result = await _userDatabase.SaveAsync(lockedUser, cancellationToken).ConfigureAwait(false);
-            return result;
+            return await _userDatabase.SaveAsync(lockedUser, cancellationToken).ConfigureAwait(false);
         }
 
         private async Task<bool> IsUserCountBelowLicenseLimitAsync(CancellationToken cancellationToken = default)

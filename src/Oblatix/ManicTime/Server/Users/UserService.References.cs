@@ -23,7 +23,7 @@ namespace Oblatix.ManicTime.Server.Users
         /// </summary>
         public async Task RemoveAllUserReferencesAsync(ServerUser user, CancellationToken cancellationToken)
         {
-            using var f = Profiler.Task($"UserService.{nameof(RemoveAllUserReferencesAsync)}");
+            using var profiling = Profiler.Task($"UserService.{nameof(RemoveAllUserReferencesAsync)}");
 
             var userContext = new UserContext(user, AuthorizationToken.NotSet, SettingsScopesFactory.Create(user.UserId));
             // The steps inside this scope run under the removed user's context. Team membership
@@ -52,13 +52,13 @@ namespace Oblatix.ManicTime.Server.Users
                     // combinations and assignments.
                     await _leaveTypeDatabase.DeleteAllForTenantAsync(cancellationToken).ConfigureAwait(false);
                     await _tagCombinationListDatabase.DeleteAllForTenantAsync(cancellationToken).ConfigureAwait(false);
-                    using var setting = await _assignmentUpdaterFactory.CreateAsync(cancellationToken).ConfigureAwait(false);
-                    setting.DeleteAll();
-                    await setting.CommitAsync(cancellationToken).ConfigureAwait(false);
+                    using var assignments = await _assignmentUpdaterFactory.CreateAsync(cancellationToken).ConfigureAwait(false);
+                    assignments.DeleteAll();
+                    await assignments.CommitAsync(cancellationToken).ConfigureAwait(false);
                 }
             }
 
-            // remove team memembership
+            // remove team membership
             var teams = await _teamDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
             foreach (var team in teams)
             {
@@ -79,21 +79,20 @@ namespace Oblatix.ManicTime.Server.Users
                 };
                 // The updater sees only the "User" scope for this id. Deleting every root key and
                 // then committing once removes all personal settings.
-                using var appConfigu = await _globalAppSettings.GetUpdaterAsync(settingsScopes, cancellationToken: cancellationToken).ConfigureAwait(false);
-                foreach (var rootKey in appConfigu.GetAllRootKeys())
-                    appConfigu.Delete(rootKey);
-                await appConfigu.CommitAsync(cancellationToken).ConfigureAwait(false);
+                using var userSettings = await _globalAppSettings.GetUpdaterAsync(settingsScopes, cancellationToken: cancellationToken).ConfigureAwait(false);
+                foreach (var rootKey in userSettings.GetAllRootKeys())
+                    userSettings.Delete(rootKey);
+                await userSettings.CommitAsync(cancellationToken).ConfigureAwait(false);
                 if (_multitenancySettings.Enabled == false)
                 {
-                    using var recentConfig = await _assignmentUpdaterFactory.CreateAsync(cancellationToken).ConfigureAwait(false);
+                    using var assignments = await _assignmentUpdaterFactory.CreateAsync(cancellationToken).ConfigureAwait(false);
                     // Removes only the assignments whose actor is this user.
-                    recentConfig.DeleteRange(s => s.Actor.UserId == user.UserId);
-                    await recentConfig.CommitAsync(cancellationToken).ConfigureAwait(false);
+                    assignments.DeleteRange(s => s.Actor.UserId == user.UserId);
+                    await assignments.CommitAsync(cancellationToken).ConfigureAwait(false);
                 }
             }
             // remove user
             await _userDatabase.DeleteAsync(user.UserId, cancellationToken).ConfigureAwait(false);
-            return;
         }
     }
 }

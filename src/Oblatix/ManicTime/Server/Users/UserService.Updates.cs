@@ -14,7 +14,7 @@ public partial class UserService : IUserService
 {
     private async Task UpdateNameFromActiveDirectoryAsync(ServerUser user, CancellationToken cancellationToken)
     {
-        using var profileScope = Profiler.Task("UserService.UpdateNameFromActiveDirectory", null);
+        using var profileScope = Profiler.Task("UserService.UpdateNameFromActiveDirectory");
 
         var globalSettings = _globalAppSettings.GetSnapshot();
         WindowsUser? windowsUser = globalSettings.AuthenticationType() == "Windows"
@@ -39,7 +39,7 @@ public partial class UserService : IUserService
 
     public async Task<ServerUser> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
     {
-        using var profileScope = Profiler.Task("UserService.UnlockUserAsync", null);
+        using var profileScope = Profiler.Task("UserService.UnlockUserAsync");
 
         var manicTimeUser = (ManicTimeUser)user;
 
@@ -87,7 +87,7 @@ public partial class UserService : IUserService
 
     public async Task SetMailErrorAsync(int userId, string? mailError, CancellationToken cancellationToken)
     {
-        using var profileScope = Profiler.Task("UserService.SetMailErrorAsync", null);
+        using var profileScope = Profiler.Task("UserService.SetMailErrorAsync");
 
         var serverUser = (await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserIds(userId), cancellationToken).ConfigureAwait(false)).SingleOrDefault();
         if (serverUser is null)
@@ -95,7 +95,7 @@ public partial class UserService : IUserService
             throw new ArgumentException($"User with id {userId} could not be found.");
         }
 
-        if (serverUser.UserType != "ManicTime")
+        if (serverUser.UserType != UserTypes.ManicTime)
         {
             throw new InvalidOperationException("Invalid user type");
         }
@@ -111,7 +111,7 @@ public partial class UserService : IUserService
 
     public async Task<ServerUser> SetPrimaryTeamAsync(int userId, int? primaryTeamId, CancellationToken cancellationToken)
     {
-        using var profileScope = Profiler.Task("UserService.SetPrimaryTeamAsync", null);
+        using var profileScope = Profiler.Task("UserService.SetPrimaryTeamAsync");
 
         if (primaryTeamId.HasValue)
         {

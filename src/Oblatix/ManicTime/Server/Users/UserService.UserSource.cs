@@ -18,7 +18,7 @@ public partial class UserService : IUserService
     /// <param name="lockSecret">Optional lock secret (can be null).</param>
     /// <param name="passwordResetSecret">Optional password reset secret (can be null).</param>
     /// <returns>A new instance of the user source.</returns>
-    public Shared.Users.IUserSource CreateUserSource(string username, string displayName = null, string password = null, string token = null,
+    public IUserSource CreateUserSource(string username, string displayName = null, string password = null, string token = null,
         string cookieSecret = null, string lockSecret = null, string passwordResetSecret = null)
     {
         // All seven arguments are strings passed by position, so a reordering here or in the
