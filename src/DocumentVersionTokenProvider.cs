@@ -33,12 +33,12 @@ class DocumentVersionTokenProvider
         // Picks the licence document with the smallest UpdatedUtcTime and keeps only its date
         // part.
         var documents = await _database.GetMetadataAsync("licenses", DocumentQuery.All);
-        var newestDocument = documents.MinBy(a=>a.UpdatedUtcTime);
-        var newestDate = newestDocument?.UpdatedUtcTime;
-        var newestDateOnly = newestDate.HasValue ? DateOnly.FromDateTime(newestDate.Value) : default(DateOnly?);
+        var oldestDocument = documents.MinBy(a=>a.UpdatedUtcTime);
+        var oldestDate = oldestDocument?.UpdatedUtcTime;
+        var oldestDateOnly = oldestDate.HasValue ? DateOnly.FromDateTime(oldestDate.Value) : default(DateOnly?);
 
         // When there are no licence documents, the result is null and stays cached as null.
-        if (newestDateOnly == null)
+        if (oldestDateOnly == null)
         {
             _value = null;
         }
@@ -46,8 +46,8 @@ class DocumentVersionTokenProvider
         {
             // DayNumber counts days since 0001-01-01. BitConverter gives its 4 bytes in machine
             // byte order.
-            var newestDateBytes = BitConverter.GetBytes(newestDateOnly.Value.DayNumber);
-            _value = GetSignatureFromBuffer(newestDateBytes);
+            var oldestDateBytes = BitConverter.GetBytes(oldestDateOnly.Value.DayNumber);
+            _value = GetSignatureFromBuffer(oldestDateBytes);
         }
 
         _loaded = true;

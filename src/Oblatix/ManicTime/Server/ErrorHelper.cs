@@ -21,11 +21,11 @@ public class ErrorHelper
 
     public async Task<string> CreateTimelineErrorMessageAsync(Exception ex, string timelineKey, CancellationToken cancellationToken)
     {
-        var timelineMessage = await CreateTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
-        return timelineMessage == null ? $"Error on timeline {timelineKey}. {ex}" : $"Error on timeline {timelineMessage.Item1}, {timelineMessage.Item2}, {timelineMessage.Item3}, {timelineMessage.Item4}. {ex}";
+        var timelineDetails = await GetTimelineDetailsAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+        return timelineDetails == null ? $"Error on timeline {timelineKey}. {ex}" : $"Error on timeline {timelineDetails.Item1}, {timelineDetails.Item2}, {timelineDetails.Item3}, {timelineDetails.Item4}. {ex}";
     }
 
-    private async Task<Tuple<string, string, string, string>?> CreateTimelineAsync(string timelineKey, CancellationToken cancellationToken)
+    private async Task<Tuple<string, string, string, string>?> GetTimelineDetailsAsync(string timelineKey, CancellationToken cancellationToken)
     {
         try
         {

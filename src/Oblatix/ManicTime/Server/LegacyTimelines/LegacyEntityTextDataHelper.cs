@@ -58,11 +58,11 @@ public static class LegacyEntityTextDataHelper
     public static string? GetTextDataFromActivity(
         string schemaName,
         string entityTypeName,
-        int? relactedActivityId,
+        int? relatedActivityId,
         string? activityNotes,
         System.Dynamic.ExpandoObject? other)
     {
-        return GetTextData(schemaName, entityTypeName, relactedActivityId, activityNotes, other);
+        return GetTextData(schemaName, entityTypeName, relatedActivityId, activityNotes, other);
     }
 
     public static string? GetTextDataFromGroup(
@@ -97,19 +97,19 @@ public static class LegacyEntityTextDataHelper
             return null;
         }
 
-        IEnumerable<KeyValuePair<string, object?>> additionallyXmlData = other ?? Enumerable.Empty<KeyValuePair<string, object?>>();
+        IEnumerable<KeyValuePair<string, object?>> additionalXmlData = other ?? Enumerable.Empty<KeyValuePair<string, object?>>();
         if (relatedActivityId != null)
         {
-            additionallyXmlData = additionallyXmlData.Append(new KeyValuePair<string, object?>("RelatedActivityId", relatedActivityId.Value));
+            additionalXmlData = additionalXmlData.Append(new KeyValuePair<string, object?>("RelatedActivityId", relatedActivityId.Value));
         }
 
         if (notes != null)
         {
-            additionallyXmlData = additionallyXmlData.Append(new KeyValuePair<string, object?>("Notes", notes));
+            additionalXmlData = additionalXmlData.Append(new KeyValuePair<string, object?>("Notes", notes));
         }
         
         // Keys are turned back to Pascal case; for example "notes" becomes the element Notes.
-        XElement[] xmlChildren = additionallyXmlData.Select(kvp => new XElement(kvp.Key.ToPascalCase(), kvp.Value)).ToArray();
+        XElement[] xmlChildren = additionalXmlData.Select(kvp => new XElement(kvp.Key.ToPascalCase(), kvp.Value)).ToArray();
         // Extra data whose entries are all dropped can still leave no children, so null is
         // returned instead of an empty root.
         if (!xmlChildren.Any())

@@ -2,7 +2,6 @@
 
 using Oblatix.ManicTime.Shared.AppSettings;
 using Microsoft.Extensions.Logging;
-using GlobalAppSettings = Oblatix.ManicTime.Shared.AppSettings.GlobalAppSettings;
 
 namespace Oblatix.ManicTime.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat.ApiKeyProvider;
 

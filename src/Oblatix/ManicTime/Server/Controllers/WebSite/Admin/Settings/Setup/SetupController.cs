@@ -64,7 +64,7 @@ public class SetupController : Controller
             if (settings.AuthenticationType() == "ManicTime")
             {
                 var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(
-                    "ManicTime",
+                    UserTypes.ManicTime,
                     clientUsername.ToLower()), cancellationToken);
 
                 if (users.Length == 0)
@@ -133,7 +133,7 @@ public class SetupController : Controller
                     {
                         server.Username = model.ClientUsername.Trim();
                         var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(
-                            "ManicTime",
+                            UserTypes.ManicTime,
                             model.ClientUsername.ToLower()), CancellationToken.None);
 
                         var user = users.SingleOrDefault(a => a.LockSecret == null);
@@ -195,7 +195,7 @@ public class SetupController : Controller
 
         try
         {
-            using var context = new System.DirectoryServices.AccountManagement.PrincipalContext(contextType, domain);
+            using var context = new PrincipalContext(contextType, domain);
             return context.ValidateCredentials(userName, password);
         }
         catch (Exception ex)
